@@ -6,6 +6,7 @@ using SuperFantasyKingdom.Clickable;
 using SuperFantasyKingdom.UI;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace AmayaWithoutCooldown
@@ -247,6 +248,30 @@ namespace AmayaWithoutCooldown
             if (header != null && Mathf.Abs(value - offset) > .01f)
                 header.anchoredPosition += Vector2.up * (offset - value);
             offset = value;
+        }
+
+        /// <summary>
+        /// Runs each frame after the game's own updates: keeps the header clear of the ledger and,
+        /// while the focus window is open, places the focus once a target can be pressed.
+        /// </summary>
+        private void LateUpdate()
+        {
+            ClearLedger();
+            if (!chooseFocus) return;
+            EventSystem events = EventSystem.current;
+            if (events == null || Time.unscaledTime > focusUntil) { chooseFocus = false; return; }
+            GameObject target = keepReroll && Usable(reroll?.gameObject) ? reroll.gameObject : FirstBuy();
+            if (target != null) {
+                // The target replaces the fallback only while the player has left the selection on
+                // it.
+                if (!placedFallback || events.currentSelectedGameObject == fallbackFocus) events.SetSelectedGameObject(target);
+                chooseFocus = false;
+            }
+            else if (!placedFallback && (fallbackFocus = Footer()) != null) {
+                // The footer is placed once, while no buy can be pressed yet.
+                events.SetSelectedGameObject(fallbackFocus);
+                placedFallback = true;
+            }
         }
 
         /// <summary>
