@@ -125,7 +125,9 @@ namespace Tests
             world.Shop.m_Options.Remove(offers[2]);
             Assert.Equal(new[] { offers[0], null, null }, Open());
 
+            world.Overlays.Cancel(true);
             world.Shop.m_Options.Clear();
+            world.NextDay();
             Assert.Equal(new string[3], Open());
 
             world.Overlays.Cancel(true);
