@@ -77,12 +77,12 @@ namespace SuperFantasyKingdom
 
         public bool CanBeBuilt(ResourceAmount[] costs)
         {
-            return costs == null || costs.All(cost => GetResourceAvailableAmount(cost.type, true) >= cost.amount);
+            return costs.All(cost => GetResourceAvailableAmount(cost.type, true) >= cost.amount);
         }
 
         public void Spend(ResourceAmount[] costs)
         {
-            foreach (ResourceAmount cost in costs ?? Array.Empty<ResourceAmount>())
+            foreach (ResourceAmount cost in costs)
                 amounts[cost.type] = GetResourceAvailableAmount(cost.type, true) - cost.amount;
         }
     }
