@@ -243,11 +243,12 @@ namespace AmayaWithoutCooldown
 
         private void SetOffset(float value)
         {
-            // Changes under .01 don't move the header, which avoids jitter, but the offset is
-            // still stored.
-            if (header != null && Mathf.Abs(value - offset) > .01f)
+            // Changes under .01 don't move the header, which avoids jitter; the offset then keeps
+            // the shift the header has, so small changes add up until they move it.
+            if (header != null && Mathf.Abs(value - offset) > .01f) {
                 header.anchoredPosition += Vector2.up * (offset - value);
-            offset = value;
+                offset = value;
+            }
         }
 
         /// <summary>

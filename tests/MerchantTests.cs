@@ -137,6 +137,12 @@ namespace Tests
             world.Daybook();
             Open();
             Assert.Equal(76f, world.Header.anchoredPosition.y);
+            // The strip creeps down by steps too small to move the header alone.
+            var strip = (RectTransform)world.Resources.Find("Daybook/Daily changes");
+            for (int i = 0; i < 8; i++) {
+                strip.offsetMin += Vector2.up * (-1f / 128); strip.offsetMax += Vector2.up * (-1f / 128);
+                MonoBehaviour.RunFrame();
+            }
             world.Overlays.Cancel(true);
             Assert.Equal(100f, world.Header.anchoredPosition.y);
             Open();
