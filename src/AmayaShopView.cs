@@ -74,8 +74,8 @@ namespace AmayaWithoutCooldown
             }
             // The quote is asked only when no price was passed in. It is used only when it has
             // exactly one entry; a price of several resources shows nothing.
-            ResourceAmount[] exact = paid == null && quote != null ? quote(relic) : null;
-            ResourceAmount? spent = paid ?? (exact != null && exact.Length == 1 ? (ResourceAmount?)exact[0] : null);
+            ResourceAmount[] quoted = paid == null && quote != null ? quote(relic) : null;
+            ResourceAmount? spent = paid ?? (quoted != null && quoted.Length == 1 ? (ResourceAmount?)quoted[0] : null);
             if (spent == null || spent.Value.amount < 0) return;
             Transform row = merchant.transform.Find("Panel/BuyButtons");
             if (row == null || row.childCount == 0) return;
@@ -84,12 +84,12 @@ namespace AmayaWithoutCooldown
             CanvasGroup group = price.GetComponent<CanvasGroup>();
             Button button = price.GetComponent<Button>();
             TMP_Text amount = price.Find("Amount")?.GetComponent<TMP_Text>();
-            Image image2 = price.Find("Icon")?.GetComponent<Image>();
+            Image priceIcon = price.Find("Icon")?.GetComponent<Image>();
             // All four parts are required; if any is missing, the price stays as it was.
-            if (group == null || button == null || amount == null || image2 == null) return;
+            if (group == null || button == null || amount == null || priceIcon == null) return;
             amount.text = " " + spent.Value.amount;
             amount.color = new Color32(241, 226, 202, 255);
-            image2.sprite = RaceManager.Instance.GetResourceIcon(spent.Value.type);
+            priceIcon.sprite = RaceManager.Instance.GetResourceIcon(spent.Value.type);
             ColorBlock colors = button.colors;
             colors.disabledColor = new Color32(91, 62, 54, 255);
             button.colors = colors;
@@ -115,12 +115,12 @@ namespace AmayaWithoutCooldown
                 ResourceManager.Instance.GetResourceAvailableAmount(costs[0].type, true);
             TMP_Text amount = price.Find("Amount")?.GetComponent<TMP_Text>();
             if (missing <= 0 || amount == null) return;
-            var overlap = new GameObject("Price shortfall",
+            var line = new GameObject("Price shortfall",
                 typeof(RectTransform), typeof(LayoutElement));
             // Keeps the price's layout group from moving or resizing the overlay text.
-            overlap.GetComponent<LayoutElement>().ignoreLayout = true;
-            var replacement = overlap.AddComponent<TextMeshProUGUI>();
-            RectTransform bar = replacement.rectTransform;
+            line.GetComponent<LayoutElement>().ignoreLayout = true;
+            var shortfall = line.AddComponent<TextMeshProUGUI>();
+            RectTransform bar = shortfall.rectTransform;
             bar.SetParent(price, false);
             bar.anchorMin = new Vector2(0f, 0f);
             bar.anchorMax = new Vector2(1f, 0f);
@@ -128,18 +128,18 @@ namespace AmayaWithoutCooldown
             // it.
             bar.offsetMin = new Vector2(0f, -25f);
             bar.offsetMax = new Vector2(0f, -1f);
-            replacement.font = amount.font;
+            shortfall.font = amount.font;
             // Auto-sizes between 10 and at most 17, and never larger than the original amount
             // text.
-            replacement.fontSize = Mathf.Min(17f, amount.fontSize);
-            replacement.alignment = TextAlignmentOptions.Center;
-            replacement.color = new Color32(255, 205, 151, 255);
-            replacement.raycastTarget = false;
-            replacement.enableWordWrapping = false;
-            replacement.enableAutoSizing = true;
-            replacement.fontSizeMin = 10f;
-            replacement.fontSizeMax = replacement.fontSize;
-            replacement.text = "-" + missing + " " +
+            shortfall.fontSize = Mathf.Min(17f, amount.fontSize);
+            shortfall.alignment = TextAlignmentOptions.Center;
+            shortfall.color = new Color32(255, 205, 151, 255);
+            shortfall.raycastTarget = false;
+            shortfall.enableWordWrapping = false;
+            shortfall.enableAutoSizing = true;
+            shortfall.fontSizeMin = 10f;
+            shortfall.fontSizeMax = shortfall.fontSize;
+            shortfall.text = "-" + missing + " " +
                 ResourceManager.Instance.GetResourcesTitle(costs[0].type, missing);
         }
 
@@ -227,16 +227,16 @@ namespace AmayaWithoutCooldown
                 strip.GetWorldCorners(corners);
                 // Corner 0 is the strip's bottom-left and corner 2 its top-right, both in the
                 // header parent's space.
-                Vector3 left = local.InverseTransformPoint(corners[0]);
-                Vector3 right = local.InverseTransformPoint(corners[2]);
+                Vector3 stripMin = local.InverseTransformPoint(corners[0]);
+                Vector3 stripMax = local.InverseTransformPoint(corners[2]);
                 Bounds bounds = title.textBounds;
-                Vector3 top = local.InverseTransformPoint(title.transform.TransformPoint(bounds.max));
-                Vector3 ink = local.InverseTransformPoint(title.transform.TransformPoint(bounds.min));
+                Vector3 titleMax = local.InverseTransformPoint(title.transform.TransformPoint(bounds.max));
+                Vector3 titleMin = local.InverseTransformPoint(title.transform.TransformPoint(bounds.min));
                 // Adding offset undoes the current shift. Example: unshifted title top at 120 and
                 // strip bottom at 100 give an offset of 24, which leaves the title 4 below the
                 // strip.
-                if (ink.x < right.x && top.x > left.x && ink.y + offset < right.y)
-                    value = Mathf.Max(0f, top.y + offset - left.y + 4f);
+                if (titleMin.x < stripMax.x && titleMax.x > stripMin.x && titleMin.y + offset < stripMax.y)
+                    value = Mathf.Max(0f, titleMax.y + offset - stripMin.y + 4f);
             }
             SetOffset(value);
         }
