@@ -61,8 +61,7 @@ namespace AmayaWithoutCooldown
         {
             // Suppliers are recorded only before the offers are remembered. The set of slots
             // grows, but only the last provider name is kept.
-            bool initial = offers == null && slot >= 0;
-            if (initial && !string.IsNullOrEmpty(provider)) { supplied.Add(slot); supplier = provider; }
+            if (offers == null && slot >= 0 && !string.IsNullOrEmpty(provider)) { supplied.Add(slot); supplier = provider; }
         }
 
         internal bool SuppliedBy(int slot, string provider)
@@ -111,9 +110,9 @@ namespace AmayaWithoutCooldown
             if (length < 0 || length > data.Count - offset) return false;
             var chars = new char[length];
             for (int i = 0; i < length; i++) {
-                int value16 = data[offset++];
-                if (value16 < 0 || value16 > char.MaxValue) return false;
-                chars[i] = (char)value16;
+                int unit = data[offset++];
+                if (unit < 0 || unit > char.MaxValue) return false;
+                chars[i] = (char)unit;
             }
             value = new string(chars);
             return true;
@@ -131,32 +130,32 @@ namespace AmayaWithoutCooldown
             if (index < 0) index = data.IndexOf(SeedTag, NativeFields);
             if (index < 0) index = data.IndexOf(DayTag, NativeFields);
             if (index < 0 || data.Count - index < 4) return result;
-            bool sealed_ = data[index] == Tag;
+            bool isSealed = data[index] == Tag;
             int count = data[index + 3], position = index + 4;
-            var value = new OfferStock {
+            var ledger = new OfferStock {
                 key = data[index] == DayTag ? data[index + 1] * 31 : data[index + 1],
                 rerolls = data[index + 2]
             };
-            if (sealed_ && !ReadString(data, ref position, out value.supplier)) return result;
+            if (isSealed && !ReadString(data, ref position, out ledger.supplier)) return result;
             // Each entry needs at least 3 ints when sealed (flags, length, one char) and 2
             // otherwise. This is because empty ids are rejected.
-            if (count < 0 || count > (data.Count - position) / (sealed_ ? 3 : 2)) return result;
-            value.offers = new string[count];
+            if (count < 0 || count > (data.Count - position) / (isSealed ? 3 : 2)) return result;
+            ledger.offers = new string[count];
             // Legacy ledgers take the native sold flags. Sealed ledgers carry their own flags.
-            if (!sealed_) value.sold.UnionWith(result.sold);
+            if (!isSealed) ledger.sold.UnionWith(result.sold);
             for (int i = 0; i < count; i++) {
-                if (sealed_) {
+                if (isSealed) {
                     if (position >= data.Count) return result;
                     int flags = data[position++];
                     if ((flags & ~3) != 0) return result;
-                    if ((flags & 1) != 0) value.sold.Add(i);
-                    if ((flags & 2) != 0) value.supplied.Add(i);
+                    if ((flags & 1) != 0) ledger.sold.Add(i);
+                    if ((flags & 2) != 0) ledger.supplied.Add(i);
                 }
                 if (!ReadString(data, ref position, out string id) || id.Length == 0) return result;
-                value.offers[i] = id;
+                ledger.offers[i] = id;
             }
             // Any malformed ledger returns only the native fields, with no offers.
-            return value;
+            return ledger;
         }
     }
 }
